@@ -1,0 +1,152 @@
+using System;
+using ZenleRa.Windows.Service.Updater.Events;
+using System.Threading;
+using System.IO;
+using ZenleRa.Windows.Service.Updater.ZenleRaUpdateService;
+using System.ServiceModel;
+using System.Reflection;
+using Ionic.Zip;
+using System.ServiceProcess;
+
+namespace ZenleRa.Windows.Service.Updater{
+    public class AutoUpdater{
+        public event EventHandler<DownloadEventArgs> DownloadDoneEvent;
+        private static readonly string TEMP_FILENAME = "Update.zip";
+        public static readonly string SERVICE_NAME = "Silver Quaviza Tracking";
+        UpdateClient client;
+        Thread downloadThread;
+        bool isDownloading;
+        object threadLock;
+
+        public AutoUpdater() {
+            threadLock = new object();
+        }
+
+        public bool NeedsUpdate(string currentVersion) {
+            if (client == null) {
+                client = new UpdateClient("BasicHttpBinding_IUpdate");
+            }
+            var newVersion = client.GetCurrentVersion();
+            if(newVersion != currentVersion && !string.IsNullOrWhiteSpace(newVersion)){
+                return true;
+            }            
+            return false;
+        }
+
+        public void StartDownload() {
+            if (!isDownloading) {
+                lock (threadLock) {                    
+                    if (!isDownloading) {
+                        downloadThread = new Thread(new ThreadStart(DownloadThreadStart));
+                        isDownloading = true;                        
+                        downloadThread.Start();
+                    }
+                }
+            }
+        }
+
+        public void CancelDownload() {
+            if (isDownloading) {
+                lock (threadLock) {                    
+                    if (isDownloading) {
+                        downloadThread.Abort();
+                    }
+                }
+            }
+        }
+
+        public void DoDownloadDone() {
+            if (DownloadDoneEvent != null) {
+                DownloadDoneEvent(this, new DownloadEventArgs());
+            }
+        } 
+
+        private void DownloadThreadStart() {
+            try {
+                var result = client.DownloadCurrentVersion();
+                WriteByteArrayToFile(result, Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), TEMP_FILENAME));
+            } catch { 
+
+            } finally {
+                lock (threadLock) {
+                    isDownloading = false;
+                }
+                DoDownloadDone();
+            }
+            
+        }
+
+        private bool WriteByteArrayToFile(byte[] buff, string fileName) {
+            var result = false;
+            try {
+                using (FileStream fileStream = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite))
+                using (BinaryWriter binaryWriter = new BinaryWriter(fileStream)) {
+                    binaryWriter.Write(buff);
+                    binaryWriter.Close();
+                    result = true;
+                }
+            } catch (Exception ex) {
+                Console.WriteLine(ex.Message);
+            }
+
+            return result;
+        }
+
+        public void DeployUpdate() {            
+            StopService();
+            UnzipFiles();
+            StartService();
+            DeteleUpgradePackage();
+        }
+
+        void DeteleUpgradePackage() {
+            var packageFileName = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), TEMP_FILENAME);
+            if (File.Exists(packageFileName)) {
+                try {
+                    File.Delete(packageFileName);
+                } catch { 
+                
+                }
+            }
+        }
+
+        void UnzipFiles() {
+            try {
+                var filePath = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), TEMP_FILENAME);
+                if (File.Exists(filePath)) {
+                    using (var zip = new ZipFile(filePath)) {
+                        zip.ExtractAll(
+                            Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), 
+                            ExtractExistingFileAction.OverwriteSilently
+                        );
+                    }
+                }
+            } catch {
+
+            }            
+        }
+
+        void StopService() {            
+            var serviceCtrl = new ServiceController(SERVICE_NAME);            
+            try {
+                var timeout = TimeSpan.FromMilliseconds(15000);
+                if(serviceCtrl.Status == ServiceControllerStatus.Stopped || serviceCtrl.Status == ServiceControllerStatus.StopPending)
+                    return;
+                serviceCtrl.Stop();
+                serviceCtrl.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                Thread.Sleep(30000);
+            } catch {
+            }
+        }
+
+        void StartService() {
+            var serviceCtrl = new ServiceController(SERVICE_NAME);
+            try{
+                var timeout = TimeSpan.FromMilliseconds(10000);
+                serviceCtrl.Start();
+                serviceCtrl.WaitForStatus(ServiceControllerStatus.Running, timeout);
+            } catch {
+            }
+        }
+    }
+}

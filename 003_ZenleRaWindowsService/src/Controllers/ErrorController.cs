@@ -1,0 +1,40 @@
+namespace ZenleRa.Windows.Service.Controllers
+{
+/// <summary>
+/// Process-wide singleton; WriteError calls are serialized through one lock.
+/// </summary>
+public class ErrorController
+{
+    private static ErrorController current;
+
+    private ErrorController()
+    {
+    }
+
+    public static ErrorController Current
+    {
+        get
+        {
+            return current;
+        }
+    }
+
+    static ErrorController()
+    {
+        current = new ErrorController();
+    }
+
+
+    private object errorFileLock = new object();
+
+    /// <summary>
+    /// The body runs under the lock so concurrent callers never interleave.
+    /// </summary>
+    public void WriteError(string message)
+    {
+        lock (errorFileLock)
+        {
+        }
+    }
+}
+}

@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using ZenleRa.Windows.Service.Common.Controllers;
+using ZenleRa.Windows.Service.Common.Services;
+using ZenleRa.Windows.Service.Model;
+using ZenleRa.Windows.Service.Updater;
+using System.Reflection;
+
+namespace ZenleRa.Windows.Service.Controllers
+{
+	public class ServerListenController : ServerListenerControllerBase
+	{
+		public static ServerListenController Current
+		{
+			get
+			{
+				return current;
+			}
+		}
+
+		private ServerListenController() : base() { }
+
+		static ServerListenController()
+		{
+			current = new ServerListenController();
+		}
+
+		protected override string GetVersion() { return Assembly.GetExecutingAssembly().GetName().Version.ToString(); }
+
+		protected override void HandleServerMessage(List<byte> responseBytes, int messageId, byte[] payload, int unitSerialNumber)
+		{
+			MobileUnitInfo mobileUnit = MobileUnitComunicationController.Current.GetMobileUnit(unitSerialNumber);
+			switch (messageId)
+			{
+				case ApplicationMessageType.PING_ON_DEMAND:
+					{
+						var response = MobileUnitComunicationController.Current.PingOnDemand(mobileUnit);
+						responseBytes.AddRange(response);
+					}
+
+					break;
+				case ApplicationMessageType.UPDATE_DB:
+					{
+						int payLoadOffset = 0;
+						var dbPathLength = BitConverter.ToInt32(payload, payLoadOffset);
+						payLoadOffset += 4;
+						var dbPath = Encoding.UTF8.GetString(payload, payLoadOffset, dbPathLength);
+						payLoadOffset += dbPathLength;
+						var response = BitConverter.GetBytes(MobileUnitComunicationController.Current.UpdateVehicles(dbPath));
+						responseBytes.AddRange(response);
+					}
+					break;
+				case ApplicationMessageType.UPDATE_AUTO:
+					{
+						var response = BitConverter.GetBytes(UpdateController.Current.CheckUpdateNow());
+						responseBytes.AddRange(response);
+					}
+					break;
+				case ApplicationMessageType.GET_LOG_SETTINGS:
+					{
+						var response = MobileUnitComunicationController.Current.GetLogSettings(unitSerialNumber);
+						responseBytes.AddRange(response.Payload);
+					}
+					break;
+				case ApplicationMessageType.SET_LOG_SETTINGS:
+					{
+						var message = new MobileLogSettingsComPortMessage(payload);
+						var response = BitConverter.GetBytes(MobileUnitComunicationController.Current.SetLogSettings(unitSerialNumber, message));
+						responseBytes.AddRange(response);
+					}
+					break;
+				default:
+					{
+						switch (messageId)
+						{
+							case 9:
+								var unitStats = MobileUnitComunicationController.Current.GetUnitsStatus();
+								var response = Encoding.UTF8.GetBytes(unitStats);
+								responseBytes.AddRange(response);
+								break;
+							default:
+								break;
+						}
+						break;
+					}
+			}
+		}
+
+		private string ReadUnitStatus()
+		{
+			var ret = string.Empty;
+
+			var mobileFile = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "mobileUnits.txt");
+
+			if (File.Exists(mobileFile))
+			{
+				using (TextReader reader = new StreamReader(mobileFile))
+				{
+					ret = reader.ReadToEnd();
+					reader.Close();
+				}
+			}
+			else
+			{
+				ret = "No Units";
+			}
+
+			return ret;
+		}
+
+		private static ServerListenController current;
+	}
+}
