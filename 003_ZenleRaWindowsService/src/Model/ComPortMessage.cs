@@ -464,43 +464,41 @@ namespace ZenleRa.Windows.Service.Model
 			//Update StopTimeThreshold
 			controlData.AddRange(BitConverter.GetBytes(this.StopTimeThreshold));
 			//Update MovingSpeedThreshold
-			controlData.AddRange(BitConverter.GetBytes((ushort)(this.MovingSpeedThreshold * 100)));
+			controlData.AddRange(BitConverter.GetBytes((ushort)Math.Round(this.MovingSpeedThreshold * 100)));
 			//Update MaxSpeedThreshold
-			controlData.AddRange(BitConverter.GetBytes((ushort)(this.MaxSpeedThreshold * 10)));
+			controlData.AddRange(BitConverter.GetBytes((ushort)Math.Round(this.MaxSpeedThreshold * 10)));
 			//Update FastDecelerationThreshold
-			byte[] temp = BitConverter.GetBytes((ushort)(this.FastDecelerationThreshold * 10));
+			byte[] temp = BitConverter.GetBytes((ushort)Math.Round(this.FastDecelerationThreshold * 10));
 			// Only the low byte is kept, so a value above 25.5 wraps. For example 30.0 gives 300,
 			// which is stored as 44 and reads back as 4.4.
 			controlData.Add(temp[0]);
 			//Update FastAccelerationThreshold
-			temp = BitConverter.GetBytes((ushort)(this.FastAccelerationThreshold * 10));
+			temp = BitConverter.GetBytes((ushort)Math.Round(this.FastAccelerationThreshold * 10));
 			controlData.Add(temp[0]);
 			//Update GeoFenceRadius
-			controlData.AddRange(BitConverter.GetBytes((uint)(this.GeoFenceRadius * 100)));
+			controlData.AddRange(BitConverter.GetBytes((uint)Math.Round(this.GeoFenceRadius * 100)));
 			//Update GeoFenceLatitude
 			controlData.AddRange(BitConverter.GetBytes((uint)(this.GeoFenceLatitude * Math.Pow(2, 24))));
 			//Update GeoFenceLongitude
 			controlData.AddRange(BitConverter.GetBytes((uint)(this.GeoFenceLongitude * Math.Pow(2, 23))));
 			//Update HomeBaseRadius
-			controlData.AddRange(BitConverter.GetBytes((uint)(this.HomeBaseRadius * 100)));
+			controlData.AddRange(BitConverter.GetBytes((uint)Math.Round(this.HomeBaseRadius * 100)));
 			//Update HomeBaseLatitude
 			controlData.AddRange(BitConverter.GetBytes((uint)(this.HomeBaseLatitude * Math.Pow(2, 24))));
 			//Update HomeBaseLongitude
 			controlData.AddRange(BitConverter.GetBytes((uint)(this.HomeBaseLongitude * Math.Pow(2, 23))));
 			//Update EngineRunningVoltageThreshold
-			temp = BitConverter.GetBytes((ushort)(this.EngineRunningVoltageThreshold * 10));
+			temp = BitConverter.GetBytes((ushort)Math.Round(this.EngineRunningVoltageThreshold * 10));
 			controlData.Add(temp[0]);
 			//Update PowerManagement1Threshold
-			temp = BitConverter.GetBytes((ushort)(this.PowerManagement1Threshold * 10));
+			temp = BitConverter.GetBytes((ushort)Math.Round(this.PowerManagement1Threshold * 10));
 			controlData.Add(temp[0]);
 			//Update PowerManagement2Threshold
-			temp = BitConverter.GetBytes((ushort)(this.PowerManagement2Threshold * 10));
+			temp = BitConverter.GetBytes((ushort)Math.Round(this.PowerManagement2Threshold * 10));
 			controlData.Add(temp[0]);
 			//Update PowerManagement3Threshold
-			temp = BitConverter.GetBytes((ushort)(this.PowerManagement3Threshold * 10));
+			temp = BitConverter.GetBytes((ushort)Math.Round(this.PowerManagement3Threshold * 10));
 			controlData.Add(temp[0]);
-			// The casts truncate toward zero, so a value not exactly representable can lose one
-			// unit. For example 0.29 * 100 gives 28.999..., which is stored as 28.
 			return controlData.ToArray();
 		}
 	}
