@@ -294,13 +294,16 @@ namespace ZenleRa.Windows.Service.Common.Controllers {
     /// </summary>
     /// <param name="doh">The doh.</param>
     protected void WriteError(Exception doh) {
-      using (TextWriter errorWriter = new StreamWriter(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "error.txt"), true)) {
-        errorWriter.WriteLine(DateTime.Now.ToString());
-        errorWriter.WriteLine(doh.Message);
-        errorWriter.WriteLine(doh.StackTrace);
+      try {
+        using (TextWriter errorWriter = new StreamWriter(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "error.txt"), true)) {
+          errorWriter.WriteLine(DateTime.Now.ToString());
+          errorWriter.WriteLine(doh.Message);
+          errorWriter.WriteLine(doh.StackTrace);
 
-        errorWriter.Close();
+          errorWriter.Close();
+        }
       }
+      catch { } // another thread is writing error.txt
     }
 
     // what is the current version currently installed
