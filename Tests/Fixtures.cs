@@ -5,9 +5,11 @@ using System.Reflection;
 using System.Threading;
 using Xunit;
 using ZenleRa.Windows.Service.Common.Controllers;
+using ZenleRa.Windows.Service.Controllers;
 
 // The controllers are process-wide singletons, so the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: AssemblyFixture(typeof(ZenleRa.Tests.StopAll))]
 
 namespace ZenleRa.Tests
 {
@@ -41,7 +43,7 @@ namespace ZenleRa.Tests
             info.RedirectStandardOutput = true;
             info.RedirectStandardInput = true;
             var process = Process.Start(info);
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => { try { process.Kill(); } catch { } };
+            Stubs.Add(process);
             return process;
         }
 
@@ -53,6 +55,8 @@ namespace ZenleRa.Tests
             File.WriteAllText(Path.Combine(OutputFolder, ClientInfoController.SETTINGS_FILE), settings);
             ClientInfoController.Current.LoadClientInfo();
         }
+
+        public static readonly System.Collections.Generic.List<Process> Stubs = new System.Collections.Generic.List<Process>();
 
         public static bool WaitFor(Func<bool> condition, int seconds)
         {
@@ -66,6 +70,27 @@ namespace ZenleRa.Tests
                 Thread.Sleep(200);
             }
             return true;
+        }
+    }
+
+    /// <summary>
+    /// Stops the service's parts as OnStop does, and the stand-ins, once the tests are done.
+    /// </summary>
+    public class StopAll : IDisposable
+    {
+        public void Dispose()
+        {
+            StartupController.Current.Stop();
+            foreach (var stub in Fixtures.Stubs)
+            {
+                try
+                {
+                    stub.Kill();
+                }
+                catch
+                {
+                }
+            }
         }
     }
 }
