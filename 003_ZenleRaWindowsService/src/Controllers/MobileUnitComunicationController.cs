@@ -603,7 +603,6 @@ namespace ZenleRa.Windows.Service.Controllers
                     // GetSignalStrength ends its command with CN, which leaves command mode again.
                     this.SendCommandMessage();
                     rtnValue.SignalStrength = this.GetSignalStrength();
-                    unit.SignalStrength = rtnValue.SignalStrength;
                 }
             }
             return rtnValue;
@@ -942,6 +941,22 @@ namespace ZenleRa.Windows.Service.Controllers
             this.mainPort.StopBits = StopBits.One;
             this.mainPort.DataReceived += new SerialDataReceivedEventHandler(mainPort_DataReceived);
             this.mainPort.Open();
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                // Mono never raises DataReceived, so a thread of its own reads the open port.
+                SerialPort port = this.mainPort;
+                new Thread(() =>
+                {
+                    try
+                    {
+                        while (port.IsOpen && !this.shutDownRequest)
+                        {
+                            if (port.BytesToRead > 0) this.ReadFromComPort(); else Thread.Sleep(50);
+                        }
+                    }
+                    catch { }
+                }) { IsBackground = true }.Start();
+            }
         }
 
         void mainPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
