@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -20,9 +21,13 @@ namespace ZenleRa.Tests
         public string Secret { get; private set; }
         public string Version { get; private set; }
 
-        private CloudLink(NetworkStream stream)
+        private CloudLink(NetworkStream stream, bool link = true)
         {
             this.stream = stream;
+            if (!link)
+            {
+                return;
+            }
             this.ClientId = this.ReadInt();
             this.Secret = Encoding.UTF8.GetString(this.Read(this.ReadShort()));
             this.Version = Encoding.UTF8.GetString(this.Read(this.ReadShort()));
@@ -45,6 +50,45 @@ namespace ZenleRa.Tests
                 current = new CloudLink(client.GetStream());
             }
             return current;
+        }
+
+        /// <summary>
+        /// Vehicle messages received on port 22 as type, unit and body; each is answered with 1.
+        /// </summary>
+        public static readonly List<Tuple<int, int, byte[]>> Messages = new List<Tuple<int, int, byte[]>>();
+
+        public static void ListenForMessages()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 22);
+            listener.Start();
+            new System.Threading.Thread(() =>
+            {
+                while (true)
+                {
+                    using (var client = listener.AcceptTcpClient())
+                    {
+                        var message = new CloudLink(client.GetStream(), false);
+                        var body = message.Read(message.ReadInt());
+                        int offset = 6 + BitConverter.ToInt16(body, 4);
+                        lock (Messages)
+                        {
+                            Messages.Add(Tuple.Create(BitConverter.ToInt32(body, offset), BitConverter.ToInt32(body, offset + 4), body.Skip(offset + 8).ToArray()));
+                        }
+                        client.GetStream().Write(BitConverter.GetBytes(1), 0, 4);
+                    }
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public static bool WaitForMessage(int type, int serial, Func<byte[], bool> body, int seconds)
+        {
+            return Fixtures.WaitFor(() =>
+            {
+                lock (Messages)
+                {
+                    return Messages.Any(m => m.Item1 == type && m.Item2 == serial && body(m.Item3));
+                }
+            }, seconds);
         }
 
         public string Ping()

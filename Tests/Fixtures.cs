@@ -22,7 +22,32 @@ namespace ZenleRa.Tests
         public static readonly string RepositoryFolder = Path.GetFullPath(Path.Combine(OutputFolder, "..", "..", "..", ".."));
         public static readonly string UpdateFolder = Path.Combine(Path.GetTempPath(), "zenlera-update-" + Process.GetCurrentProcess().Id);
 
+        public static readonly string UnitsFile = Path.Combine(Path.GetTempPath(), "zenlera-units-" + Process.GetCurrentProcess().Id + ".txt");
+
         private static Process updateServer;
+        private static CloudLink link;
+
+        /// <summary>
+        /// The modem stand-in on /dev/ttyUSB0 and the service's unit communication started as
+        /// StartupController starts it, with the units file as given; returns the server link.
+        /// </summary>
+        public static CloudLink StartRadio(string units)
+        {
+            File.WriteAllText(UnitsFile, units);
+            if (link == null)
+            {
+                link = CloudLink.Connect();
+                CloudLink.ListenForMessages();
+                var socat = new ProcessStartInfo("socat", "PTY,link=/dev/ttyUSB0,raw,echo=0 \"EXEC:mono " + Path.Combine(RepositoryFolder, "stubs", "Modem", "bin", "Debug", "net48", "Modem.exe") + " " + UnitsFile + "\"");
+                socat.UseShellExecute = false;
+                Stubs.Add(Process.Start(socat));
+                WaitFor(() => File.Exists("/dev/ttyUSB0"), 10);
+                MobileUnitComunicationController.Current.Start();
+                // -3 until the port search has found the modem
+                WaitFor(() => BitConverter.ToInt32(link.Send(1, 0, null).Item2, 0) != -3, 60);
+            }
+            return link;
+        }
 
         public static void StartUpdateServer()
         {
