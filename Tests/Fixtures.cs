@@ -110,7 +110,8 @@ namespace ZenleRa.Tests
             {
                 try
                 {
-                    stub.Kill();
+                    // a plain kill, so that socat removes its link
+                    Process.Start("kill", stub.Id.ToString()).WaitForExit();
                 }
                 catch
                 {

@@ -35,7 +35,7 @@ namespace ZenleRa.Windows.Service
             this.serviceProcessInstaller1.Password = null;
             this.serviceProcessInstaller1.Username = null;
 
-            this.serviceInstaller1.ServiceName = "Silver Saiph Tracking";
+            this.serviceInstaller1.ServiceName = AutoUpdater.SERVICE_NAME;
             this.serviceInstaller1.StartType = ServiceStartMode.Automatic;
 
             //# Service Events

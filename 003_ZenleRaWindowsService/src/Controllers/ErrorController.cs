@@ -1,3 +1,7 @@
+using System;
+using System.IO;
+using System.Reflection;
+
 namespace ZenleRa.Windows.Service.Controllers
 {
 /// <summary>
@@ -34,6 +38,12 @@ public class ErrorController
     {
         lock (errorFileLock)
         {
+            using (TextWriter writer = new StreamWriter(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "error.txt"), true))
+            {
+                writer.WriteLine(DateTime.Now.ToString());
+                writer.WriteLine(message);
+                writer.Close();
+            }
         }
     }
 }

@@ -76,6 +76,7 @@ public class StartupController
             UpdateController.Current.StartUpdateCheck();
             ServerListenController.Current.Start();
             MobileUnitComunicationController.Current.Start();
+            ArchiveDatabaseController.Current.StarArchiveCheck();
         }
 
         // Cleared when the run ends, so a later Start() can launch it again.
