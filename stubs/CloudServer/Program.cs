@@ -106,7 +106,7 @@ namespace CloudServer
             int length = reply.Int();
             int status = reply.Int();
             byte[] body = reply.Bytes(length - 4);
-            Console.WriteLine("reply: status {0}, {1} bytes", status, body.Length);
+            Console.WriteLine("reply: length {0}, status {1}", length, status);
             Console.WriteLine("  text: " + Encoding.UTF8.GetString(body).Replace("\r\n", "\n  "));
             Console.WriteLine("  hex:  " + BitConverter.ToString(body).Replace("-", ""));
         }
