@@ -38,7 +38,7 @@ namespace ZenleRa.Tests
             {
                 link = CloudLink.Connect();
                 CloudLink.ListenForMessages();
-                var socat = new ProcessStartInfo("socat", "PTY,link=/dev/ttyUSB0,raw,echo=0 \"EXEC:mono " + Path.Combine(RepositoryFolder, "stubs", "Modem", "bin", "Debug", "net48", "Modem.exe") + " " + UnitsFile + "\"");
+                var socat = new ProcessStartInfo("socat", "PTY,link=/dev/ttyUSB0,raw,echo=0 \"EXEC:mono " + StubPath("Modem") + " " + UnitsFile + "\"");
                 socat.UseShellExecute = false;
                 Stubs.Add(Process.Start(socat));
                 WaitFor(() => File.Exists("/dev/ttyUSB0"), 10);
@@ -56,20 +56,18 @@ namespace ZenleRa.Tests
                 return;
             }
             Directory.CreateDirectory(UpdateFolder);
-            updateServer = StartStub("UpdateServer", UpdateFolder);
+            var info = new ProcessStartInfo("mono", StubPath("UpdateServer") + " " + UpdateFolder);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            updateServer = Process.Start(info);
+            Stubs.Add(updateServer);
             // it prints its address once the host is open
             updateServer.StandardOutput.ReadLine();
         }
 
-        public static Process StartStub(string name, string arguments)
+        private static string StubPath(string name)
         {
-            var info = new ProcessStartInfo("mono", Path.Combine(RepositoryFolder, "stubs", name, "bin", "Debug", "net48", name + ".exe") + " " + arguments);
-            info.UseShellExecute = false;
-            info.RedirectStandardOutput = true;
-            info.RedirectStandardInput = true;
-            var process = Process.Start(info);
-            Stubs.Add(process);
-            return process;
+            return Path.Combine(RepositoryFolder, "stubs", name, "bin", "Debug", "net48", name + ".exe");
         }
 
         /// <summary>
