@@ -52,12 +52,24 @@ namespace ZenleRa.Tests
             File.WriteAllText(Path.Combine(folder, "settings.txt"), "old");
             WritePackage(Path.Combine(folder, "Update.zip"), "settings.txt", "new");
 
-            var updater = Process.Start(new ProcessStartInfo("mono", Path.Combine(folder, "ZenleRa.updater.exe")) { UseShellExecute = false });
-            Assert.True(updater.WaitForExit(60000));
+            RunUpdater(folder);
 
             Assert.Equal("new", File.ReadAllText(Path.Combine(folder, "settings.txt")));
             Assert.False(File.Exists(Path.Combine(folder, "Update.zip")));
+
+            // a package that fails to extract is kept
+            File.WriteAllText(Path.Combine(folder, "Update.zip"), "not a zip");
+            RunUpdater(folder);
+
+            Assert.Equal("new", File.ReadAllText(Path.Combine(folder, "settings.txt")));
+            Assert.True(File.Exists(Path.Combine(folder, "Update.zip")));
             Directory.Delete(folder, true);
+        }
+
+        private static void RunUpdater(string folder)
+        {
+            var updater = Process.Start(new ProcessStartInfo("mono", Path.Combine(folder, "ZenleRa.updater.exe")) { UseShellExecute = false });
+            Assert.True(updater.WaitForExit(60000));
         }
 
         [Fact]

@@ -55,23 +55,24 @@ namespace ZenleRa.Windows.Service.Updater{
             }
         }
 
-        public void DoDownloadDone() {
+        public void DoDownloadDone(bool isDone) {
             if (DownloadDoneEvent != null) {
-                DownloadDoneEvent(this, new DownloadEventArgs());
+                DownloadDoneEvent(this, new DownloadEventArgs { IsDone = isDone });
             }
         } 
 
         private void DownloadThreadStart() {
+            var isDone = false;
             try {
                 var result = client.DownloadCurrentVersion();
-                WriteByteArrayToFile(result, Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), TEMP_FILENAME));
-            } catch { 
-
+                isDone = WriteByteArrayToFile(result, Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), TEMP_FILENAME));
+            } catch (Exception ex) {
+                Console.WriteLine(ex.Message);
             } finally {
                 lock (threadLock) {
                     isDownloading = false;
                 }
-                DoDownloadDone();
+                DoDownloadDone(isDone);
             }
             
         }
@@ -94,9 +95,12 @@ namespace ZenleRa.Windows.Service.Updater{
 
         public void DeployUpdate() {            
             StopService();
-            UnzipFiles();
+            var unzipped = UnzipFiles();
             StartService();
-            DeteleUpgradePackage();
+            // a package that failed to extract is kept
+            if (unzipped) {
+                DeteleUpgradePackage();
+            }
         }
 
         void DeteleUpgradePackage() {
@@ -110,7 +114,7 @@ namespace ZenleRa.Windows.Service.Updater{
             }
         }
 
-        void UnzipFiles() {
+        bool UnzipFiles() {
             try {
                 var filePath = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), TEMP_FILENAME);
                 if (File.Exists(filePath)) {
@@ -121,21 +125,26 @@ namespace ZenleRa.Windows.Service.Updater{
                         );
                     }
                 }
-            } catch {
-
-            }            
+                return true;
+            } catch (Exception ex) {
+                Console.WriteLine(ex.Message);
+                return false;
+            }
         }
 
         void StopService() {            
             var serviceCtrl = new ServiceController(SERVICE_NAME);            
             try {
                 var timeout = TimeSpan.FromMilliseconds(15000);
-                if(serviceCtrl.Status == ServiceControllerStatus.Stopped || serviceCtrl.Status == ServiceControllerStatus.StopPending)
+                if(serviceCtrl.Status == ServiceControllerStatus.Stopped)
                     return;
-                serviceCtrl.Stop();
+                if(serviceCtrl.Status != ServiceControllerStatus.StopPending)
+                    serviceCtrl.Stop();
                 serviceCtrl.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
                 Thread.Sleep(30000);
             } catch {
+            } finally {
+                serviceCtrl.Dispose();
             }
         }
 
@@ -146,6 +155,8 @@ namespace ZenleRa.Windows.Service.Updater{
                 serviceCtrl.Start();
                 serviceCtrl.WaitForStatus(ServiceControllerStatus.Running, timeout);
             } catch {
+            } finally {
+                serviceCtrl.Dispose();
             }
         }
     }
