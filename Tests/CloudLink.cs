@@ -98,9 +98,10 @@ namespace ZenleRa.Tests
         }
 
         /// <summary>
-        /// Sends one command and returns the status and body of the reply.
+        /// Sends one command, its first six bytes pause milliseconds before the rest, and returns
+        /// the status and body of the reply.
         /// </summary>
-        public Tuple<int, byte[]> Send(int messageId, int serial, byte[] payload)
+        public Tuple<int, byte[]> Send(int messageId, int serial, byte[] payload, int pause = 0)
         {
             var key = Encoding.UTF8.GetBytes(this.Secret);
             var message = new List<byte>();
@@ -109,8 +110,10 @@ namespace ZenleRa.Tests
             message.AddRange(BitConverter.GetBytes(messageId));
             message.AddRange(BitConverter.GetBytes(serial));
             message.AddRange(payload ?? new byte[0]);
-            message.InsertRange(0, BitConverter.GetBytes(message.Count + 4));
-            this.stream.Write(message.ToArray(), 0, message.Count);
+            message.InsertRange(0, BitConverter.GetBytes(message.Count));
+            this.stream.Write(message.ToArray(), 0, 6);
+            System.Threading.Thread.Sleep(pause);
+            this.stream.Write(message.ToArray(), 6, message.Count - 6);
 
             int length = this.ReadInt();
             int status = this.ReadInt();

@@ -28,6 +28,9 @@ namespace ZenleRa.Tests
 
             File.Delete(this.errorFile);
             Assert.Equal("No Errors", this.link.SendText(2));
+
+            // a command that comes in two parts more than a second apart is read whole
+            Assert.Equal("No Errors", System.Text.Encoding.UTF8.GetString(this.link.Send(2, 0, null, 1500).Item2));
         }
 
         [Fact]

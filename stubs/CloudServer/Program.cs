@@ -100,7 +100,7 @@ namespace CloudServer
             message.AddRange(BitConverter.GetBytes(messageId));
             message.AddRange(BitConverter.GetBytes(serial));
             message.AddRange(payload);
-            message.InsertRange(0, BitConverter.GetBytes(message.Count + 4));
+            message.InsertRange(0, BitConverter.GetBytes(message.Count));
             link.Write(message.ToArray(), 0, message.Count);
 
             int length = reply.Int();

@@ -89,7 +89,8 @@ namespace ZenleRa.Windows.Service.Common.Controllers {
                   bytes.AddRange(serverListenReadBuffer.ToList().GetRange(0, numberOfBytesRead));
 
                   clientStream.ReadTimeout = 2000;
-                  while (clientStream.DataAvailable) {
+                  // read on until the message's length, which counts the bytes after it, has come in
+                  while (clientStream.DataAvailable || (numberOfBytesRead > 0 && bytes.Count > 1 && (bytes.Count < 4 || bytes.Count < BitConverter.ToInt32(bytes.ToArray(), 0) + 4))) {
                     Thread.Sleep(1000);
 
                     numberOfBytesRead = clientStream.Read(serverListenReadBuffer, 0, 4096);
@@ -119,9 +120,7 @@ namespace ZenleRa.Windows.Service.Common.Controllers {
               }
 
               if (this.reconnectToServer && !this.shutDownRequest) {
-                if (this.listenClient.Connected) {
-                  this.listenClient.Close();
-                }
+                this.listenClient.Close();
 
                 // get a tcp client for listen down
                 this.listenClient = this.GetConnectionToServerOnListenDownPort(clientInfo);
@@ -154,13 +153,12 @@ namespace ZenleRa.Windows.Service.Common.Controllers {
       List<byte> headerBytes = this.GetServerMessageHeader(Convert.ToInt32(clientInfo.Id), clientInfo.SecretKey);
       NetworkStream clientStream;
       byte[] currentAssemblyVersionbytes = Encoding.UTF8.GetBytes(this.currentVersion);
+      headerBytes.AddRange(BitConverter.GetBytes((Int16)currentAssemblyVersionbytes.Length));
+      headerBytes.AddRange(currentAssemblyVersionbytes);
 
       while (!isConnected && !this.shutDownRequest) {
         try {
           tcp.Connect(ClientInfoController.Current.ServerUrl, 443);
-
-          headerBytes.AddRange(BitConverter.GetBytes((Int16)currentAssemblyVersionbytes.Length));
-          headerBytes.AddRange(currentAssemblyVersionbytes);
 
           clientStream = tcp.GetStream();
           clientStream.Write(headerBytes.ToArray(), 0, headerBytes.Count);
@@ -171,6 +169,9 @@ namespace ZenleRa.Windows.Service.Common.Controllers {
         catch (Exception doh) {
           this.WriteError(doh);
           isConnected = false;
+          // a client that connected before the failure can't connect again
+          tcp.Close();
+          tcp = new TcpClient();
           Thread.Sleep(15000);
         }
       }
@@ -245,7 +246,9 @@ namespace ZenleRa.Windows.Service.Common.Controllers {
         responseBytes.InsertRange(0, BitConverter.GetBytes(200));
         responseBytes.InsertRange(0, BitConverter.GetBytes(responseBytes.Count));
       }
-      catch {
+      catch (Exception doh) {
+        this.WriteError(doh);
+        responseBytes.Clear();
         this.reconnectToServer = true; // error
       }
 
