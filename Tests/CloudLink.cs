@@ -57,15 +57,45 @@ namespace ZenleRa.Tests
         /// </summary>
         public static readonly List<Tuple<int, int, byte[]>> Messages = new List<Tuple<int, int, byte[]>>();
 
+        private static TcpListener messageListener;
+        private static bool refusing;
+
+        /// <summary>
+        /// Closes port 22, so that the service can't reach the server, or opens it again.
+        /// </summary>
+        public static void RefuseMessages(bool refuse)
+        {
+            refusing = refuse;
+            if (refuse)
+            {
+                messageListener.Stop();
+            }
+        }
+
         public static void ListenForMessages()
         {
             var listener = new TcpListener(IPAddress.Loopback, 22);
+            messageListener = listener;
             listener.Start();
             new System.Threading.Thread(() =>
             {
                 while (true)
                 {
-                    using (var client = listener.AcceptTcpClient())
+                    TcpClient accepted;
+                    try
+                    {
+                        accepted = listener.AcceptTcpClient();
+                    }
+                    catch (SocketException)
+                    {
+                        while (refusing)
+                        {
+                            System.Threading.Thread.Sleep(100);
+                        }
+                        listener.Start();
+                        continue;
+                    }
+                    using (var client = accepted)
                     {
                         var message = new CloudLink(client.GetStream(), false);
                         var body = message.Read(message.ReadInt());

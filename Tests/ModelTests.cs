@@ -75,6 +75,21 @@ namespace ZenleRa.Tests
             var message = new MobileLogComPortMessage(new MobileComPortMessage { Payload = payload.ToArray() });
 
             Assert.Equal(new DateTime(2026, 2, 3, 9, 5, 7), message.LogDate);
+
+            // the same on a machine whose dates put the day first
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-GB");
+            try
+            {
+                payload.RemoveRange(0, 4);
+                payload.InsertRange(0, BitConverter.GetBytes(130226));
+                message = new MobileLogComPortMessage(new MobileComPortMessage { Payload = payload.ToArray() });
+                Assert.Equal(new DateTime(2026, 2, 13, 9, 5, 7), message.LogDate);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

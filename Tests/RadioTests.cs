@@ -53,12 +53,32 @@ namespace ZenleRa.Tests
         }
 
         [Fact]
+        public void AReportThatCantBeSentDoesNotHoldUpTheNextUnits()
+        {
+            var link = Fixtures.StartRadio("3061 1 40\n3062 2 40\n");
+            CloudLink.RefuseMessages(true);
+            try
+            {
+                link.Send(4, 0, CloudLink.TextPayload("3061,1;3062,2"));
+
+                // the second unit is still pinged while the first one's report fails
+                Assert.True(Fixtures.WaitFor(() => link.SendText(9).Split('\n').Any(l => l.StartsWith("3062,") && l.Split(',')[4] == "Ping"), 30));
+            }
+            finally
+            {
+                CloudLink.RefuseMessages(false);
+            }
+            Assert.True(CloudLink.WaitForMessage(1, 3062, body => Status(body, 1), 30));
+        }
+
+        [Fact]
         public void LogsAreDownloadedClearedUploadedAndDeleted()
         {
-            var link = Fixtures.StartRadio("3031 1 40 130226 93000 140226 101500\n");
+            // two logs of the same time are both kept
+            var link = Fixtures.StartRadio("3031 1 40 130226 93000 130226 93000 140226 101500\n");
             link.Send(4, 0, CloudLink.TextPayload("3031,1"));
 
-            Assert.True(CloudLink.WaitForMessage(2, 3031, body => BitConverter.ToInt32(body, 0) == 130226 && BitConverter.ToInt32(body, 4) == 93000, 40));
+            Assert.True(Fixtures.WaitFor(() => CloudLink.Messages.Count(m => m.Item1 == 2 && m.Item2 == 3031 && BitConverter.ToInt32(m.Item3, 0) == 130226) == 2, 40));
             Assert.True(CloudLink.WaitForMessage(2, 3031, body => BitConverter.ToInt32(body, 0) == 140226 && BitConverter.ToInt32(body, 4) == 101500, 40));
             var unitDirectory = Path.Combine(Fixtures.OutputFolder, "unitLogs", "3031");
             Assert.True(Fixtures.WaitFor(() => Directory.GetFiles(unitDirectory).Length == 0, 20));
@@ -67,7 +87,7 @@ namespace ZenleRa.Tests
             System.Threading.Thread.Sleep(12000);
             lock (CloudLink.Messages)
             {
-                Assert.Equal(2, CloudLink.Messages.Count(m => m.Item1 == 2 && m.Item2 == 3031));
+                Assert.Equal(3, CloudLink.Messages.Count(m => m.Item1 == 2 && m.Item2 == 3031));
             }
         }
 
@@ -76,6 +96,8 @@ namespace ZenleRa.Tests
         {
             var link = Fixtures.StartRadio("3041 1 40\n");
             link.Send(4, 0, CloudLink.TextPayload("3041,1"));
+            // the stand-in reads its units file again at a hello
+            Assert.True(CloudLink.WaitForMessage(1, 3041, body => Status(body, 1), 30));
 
             var before = link.Send(7, 3041, null).Item2;
             Assert.Equal(42, before.Length);

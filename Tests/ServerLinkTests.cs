@@ -62,7 +62,7 @@ namespace ZenleRa.Tests
         {
             var reply = this.link.Send(4, 0, CloudLink.TextPayload("1001,16;1002,17;1003,x;1004,18"));
 
-            Assert.True(BitConverter.ToBoolean(reply.Item2, 0));
+            Assert.False(BitConverter.ToBoolean(reply.Item2, 0));
             var lines = File.ReadAllLines(Path.Combine(Fixtures.OutputFolder, "mobileUnits.txt"));
             Assert.Equal(new[] { "1001", "1002" }, lines.Select(l => l.Split('\t')[0]));
             Assert.Equal("17", lines[1].Split('\t')[1]);

@@ -107,7 +107,7 @@ namespace Modem
             return false;
         }
 
-        // "ATDT 3E9, HP 10, CN": each command in turn, then one OK.
+        // "ATDT 3E9, HP 10, CN": each command in turn, then one OK; "ATRS, CN" is answered with the strength alone.
         private static void RunCommands(string line)
         {
             Console.Error.WriteLine("modem: " + line);
@@ -139,7 +139,7 @@ namespace Modem
                     reply.Append((unit != null ? unit.SignalStrength : 0).ToString("X") + "\r");
                 }
             }
-            Write(reply + "OK\r");
+            Write(reply.Length > 0 ? reply.ToString() : "OK\r");
         }
 
         private static void Answer(string name, byte[] payload)

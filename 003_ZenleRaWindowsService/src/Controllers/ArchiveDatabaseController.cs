@@ -66,13 +66,13 @@ namespace ZenleRa.Windows.Service.Controllers
             var clientInfo = ClientInfoController.Current.GetClientInfo();
 
             DateTime archiveTime;
-            archiveTime = DateTime.Now.AddHours(24 - Math.Abs(DateTime.Now.Hour - 1)).AddMinutes(-DateTime.Now.Minute).AddMinutes(Convert.ToInt32(clientInfo.Id) * 10);
+            archiveTime = DateTime.Now.AddHours(24 - (DateTime.Now.Hour - 1)).AddMinutes(-DateTime.Now.Minute).AddMinutes(Convert.ToInt32(clientInfo.Id) * 10);
 
             bool lockTaken = false;
             try
             {
                 Monitor.Enter(threadLock, ref lockTaken);
-                Monitor.Wait(threadLock, archiveTime - DateTime.Now);
+                Monitor.Wait(threadLock, this.stopping ? TimeSpan.Zero : archiveTime - DateTime.Now);
             }
             finally
             {
@@ -98,12 +98,12 @@ namespace ZenleRa.Windows.Service.Controllers
                 }
                 finally
                 {
-                    archiveTime = DateTime.Now.AddHours(24 - Math.Abs(DateTime.Now.Hour - 1)).AddMinutes(-DateTime.Now.Minute).AddMinutes(Convert.ToInt32(clientInfo.Id))   ;
+                    archiveTime = DateTime.Now.AddHours(24 - (DateTime.Now.Hour - 1)).AddMinutes(-DateTime.Now.Minute).AddMinutes(Convert.ToInt32(clientInfo.Id) * 10);
                     lockTaken = false;
                     try
                     {
                         Monitor.Enter(threadLock, ref lockTaken);
-                        Monitor.Wait(threadLock, archiveTime - DateTime.Now);
+                        Monitor.Wait(threadLock, this.stopping ? TimeSpan.Zero : archiveTime - DateTime.Now);
                     }
                     finally
                     {
@@ -172,15 +172,16 @@ namespace ZenleRa.Windows.Service.Controllers
 
                     WriteKnownVehicles(knownVehicles);
 
-                    File.Copy(clientInfo.ArchiveFileLocation, newArchiveFileName, true);
-
-                    var fi = new FileInfo(newArchiveFileName);
-                    fi.Attributes = fi.Attributes & ~FileAttributes.Archive;
-                    
+                    // rows are marked before the copy, so every marked row is in it
                     foreach (var vehicleId in vehicles)
                     {
                         UpdateIsUpdated(vehicleId);
                     }
+
+                    File.Copy(clientInfo.ArchiveFileLocation, newArchiveFileName, true);
+
+                    var fi = new FileInfo(newArchiveFileName);
+                    fi.Attributes = fi.Attributes & ~FileAttributes.Archive;
                     
                     DeleteTables(newArchiveFileName);
 
@@ -335,6 +336,10 @@ namespace ZenleRa.Windows.Service.Controllers
                     File.Copy(newCompactFile, newFile, true);
                     File.Delete(newCompactFile);
                 }
+                else
+                {
+                    p.Kill();
+                }
             }
             catch (Exception) { }
         }
@@ -483,21 +488,23 @@ namespace ZenleRa.Windows.Service.Controllers
             packetList.AddRange(fileBytes);
             packetList.InsertRange(0, BitConverter.GetBytes(packetList.Count));
 
-            var client = new System.Net.Sockets.TcpClient();
-            client.Connect("upload.example", 3300);
-            var ns = client.GetStream();
-            var bytes = packetList.ToArray();
-            ns.Write(bytes, 0, bytes.Length);
-            ns.Flush();
+            using (var client = new System.Net.Sockets.TcpClient())
+            {
+                client.Connect("upload.example", 3300);
+                var ns = client.GetStream();
+                var bytes = packetList.ToArray();
+                ns.Write(bytes, 0, bytes.Length);
+                ns.Flush();
 
-            var responseBytes = new byte[4];
-            ns.Read(responseBytes, 0, 4);
-            var response = BitConverter.ToInt32(responseBytes, 0);
+                var responseBytes = new byte[4];
+                ns.Read(responseBytes, 0, 4);
+                var response = BitConverter.ToInt32(responseBytes, 0);
 
 
-            ns.Close();
+                ns.Close();
 
-            return response;
+                return response;
+            }
         }
 
         private void WriteError(string message)

@@ -224,7 +224,7 @@ namespace ZenleRa.Windows.Service.Controllers
                 MobileUnitInfo newUnit = null;
                 units = new List<MobileUnitInfo>();
                 // A malformed entry stops parsing there; the units parsed before it are kept and
-                // still written to the file.
+                // still written to the file, and false is returned.
                 try
                 {
                     foreach (string unit in uInfo)
@@ -239,6 +239,7 @@ namespace ZenleRa.Windows.Service.Controllers
                 catch (Exception err)
                 {
                     this.WriteError(err);
+                    successful = false;
                 }
                 this.WriteMobileUnitsInfo(this.units);
             }
@@ -402,7 +403,12 @@ namespace ZenleRa.Windows.Service.Controllers
                             // A unit whose previous logs are still uploading is skipped, so its
                             // directory is not written to while the upload thread reads and
                             // deletes files there.
-                            if (!this.currentlyUploadingSerialNumbers.Contains(unit.SerialNumber) && mobileMessage != null && unit.InRange)
+                            bool uploading;
+                            lock (this.currentlyUploadingSerialNumbers)
+                            {
+                                uploading = this.currentlyUploadingSerialNumbers.Contains(unit.SerialNumber);
+                            }
+                            if (!uploading && mobileMessage != null && unit.InRange)
                             {
                                 this.GetAllLogs(unit);
                                 if (unit.LogMessages.Count > 0)
@@ -471,7 +477,10 @@ namespace ZenleRa.Windows.Service.Controllers
         private void StartUploadThread(MobileUnitInfo mobileInfo)
         {
             Thread uploadThread = new Thread(this.UploadLogsThreadStart);
-            this.currentlyUploadingSerialNumbers.Add(mobileInfo.SerialNumber);
+            lock (this.currentlyUploadingSerialNumbers)
+            {
+                this.currentlyUploadingSerialNumbers.Add(mobileInfo.SerialNumber);
+            }
             uploadThread.Start(mobileInfo);
             this.uploadThreads.Add(uploadThread);
         }
@@ -523,7 +532,10 @@ namespace ZenleRa.Windows.Service.Controllers
                 }
             }
             // Removing the serial number lets the ping thread download logs for this unit again.
-            this.currentlyUploadingSerialNumbers.Remove(mobileInfo.SerialNumber);
+            lock (this.currentlyUploadingSerialNumbers)
+            {
+                this.currentlyUploadingSerialNumbers.Remove(mobileInfo.SerialNumber);
+            }
         }
 
         /// <summary>
@@ -549,16 +561,16 @@ namespace ZenleRa.Windows.Service.Controllers
                 foreach (MobileLogComPortMessage message in unit.LogMessages)
                 {
                     // The file name is the log date with space, ':', '/' and '\' replaced by '_'.
-                    // Two logs with the same date text map to one file.
+                    // A log whose date text is already taken gets a '_' more, so no file is
+                    // overwritten and the rollback below deletes only the files written here.
                     filePath = Path.Combine(unitDirectory, message.LogDate.ToString().Replace(' ', '_').Replace(':', '_').Replace('/', '_').Replace('\\', '_'));
-                    // An existing file is not overwritten, but its path is still added to
-                    // filesWritten, so the rollback below deletes it too.
-                    if (!File.Exists(filePath))
+                    while (File.Exists(filePath))
                     {
-                        using (FileStream outStream = File.OpenWrite(filePath))
-                        {
-                            outStream.Write(message.Payload, 0, message.Payload.Length);
-                        }
+                        filePath += "_";
+                    }
+                    using (FileStream outStream = File.OpenWrite(filePath))
+                    {
+                        outStream.Write(message.Payload, 0, message.Payload.Length);
                     }
                     filesWritten.Add(filePath);
                 }
@@ -593,7 +605,10 @@ namespace ZenleRa.Windows.Service.Controllers
             MobileComPortMessage rtnValue = null;
             lock (this.sendMessageLock)
             {
-                this.SetMobileIdCommand(unit.SerialNumber, unit.NetworkId);
+                if (!this.SetMobileIdCommand(unit.SerialNumber, unit.NetworkId))
+                {
+                    return null;
+                }
                 SetUnitMessageSent(unit, "Ping");
                 rtnValue = this.SendHelloMessage();
                 if (rtnValue != null && rtnValue.MessageName == MOBILE_ACKNOWLEDGE_HELLO)
@@ -868,7 +883,7 @@ namespace ZenleRa.Windows.Service.Controllers
         /// </summary>
         private bool SetMobileIdCommand(int mobileId, int networkId)
         {
-            bool rtnValue = false;
+            bool rtnValue = mobileId == this.lastMobileIdSet && networkId == this.lastNetworkIdSet;
             lock (this.sendMessageLock)
             {
                 if (mobileId != this.lastMobileIdSet || networkId != this.lastNetworkIdSet)
@@ -921,8 +936,9 @@ namespace ZenleRa.Windows.Service.Controllers
             if (response != null && response.MessageType == ComPortMessage.ComMessageType.Command)
             {
 
-                // The modem answers with a hex value ending in "\r". For example, "2A\r" gives 42.
-                ss = Int16.Parse(response.MessageName.Substring(0, response.MessageName.IndexOf("\r")), NumberStyles.HexNumber);
+                // The modem answers with a hex value ending in "\r", which the read trims, maybe
+                // followed by more lines. For example, "2A\r" gives 42.
+                ss = Int16.Parse(response.MessageName.Split('\r')[0], NumberStyles.HexNumber);
             }
             return ss;
         }
@@ -1142,7 +1158,7 @@ namespace ZenleRa.Windows.Service.Controllers
             {
                 System.Threading.Thread.Sleep(500);
                 byte[] bytes = new byte[4000];
-                int bytesRead = this.mainPort.Read(bytes, 0, this.mainPort.BytesToRead);
+                int bytesRead = this.mainPort.Read(bytes, 0, Math.Min(this.mainPort.BytesToRead, bytes.Length));
                 string inputString = encoding.GetString(bytes, 0, bytesRead);
                 if (!String.IsNullOrWhiteSpace(inputString))
                 {
@@ -1191,6 +1207,11 @@ namespace ZenleRa.Windows.Service.Controllers
             }
             catch (ThreadAbortException)
             {
+            }
+            catch (Exception err)
+            {
+                // e.g. the port was closed: an error here would end the service
+                this.WriteError(err);
             }
         }
 
@@ -1272,37 +1293,45 @@ namespace ZenleRa.Windows.Service.Controllers
         /// <summary>
         /// Opens one TCP connection per message to port 22. The frame is a four-byte length, then
         /// the header from ServerListenController, then the body. Returns true only when the server
-        /// answers with the int 1; connection errors propagate to the caller.
+        /// answers with the int 1; a connection error is written and gives false.
         /// </summary>
         private bool SendServerMessage(byte[] message)
         {
             bool rtnValue = false;
-            using (var client = new TcpClient())
+            try
             {
-                client.Connect(ClientInfoController.Current.ServerUrl, 22);
-                WriteDebugMessage("Connected to: " + ClientInfoController.Current.ServerUrl + 22);
-                using (var stream = client.GetStream())
+                using (var client = new TcpClient())
                 {
-                    List<byte> fullMessage = new List<byte>();
-                    ServiceClientInfo info =  ClientInfoController.Current.GetClientInfo();
-                    fullMessage.AddRange(ServerListenController.Current.GetServerMessageHeader(Convert.ToInt32(info.Id), info.SecretKey));
-                    fullMessage.AddRange(message);
-                    //Write the total length
-                    fullMessage.InsertRange(0,BitConverter.GetBytes(fullMessage.Count));
-
-                    WriteDebugMessage("Writing Bytes: " + fullMessage.Count);
-                    byte[] sendBytes = fullMessage.ToArray();
-                    stream.Write(sendBytes, 0, sendBytes.Length);
-                    stream.Flush();
-                    byte[] readBytes = new byte[4];
-                    stream.Read(readBytes, 0, 4);
-                    int responseInt = BitConverter.ToInt32(readBytes, 0);
-                    stream.Close();
-                    if (responseInt == 1)
+                    client.Connect(ClientInfoController.Current.ServerUrl, 22);
+                    WriteDebugMessage("Connected to: " + ClientInfoController.Current.ServerUrl + 22);
+                    using (var stream = client.GetStream())
                     {
-                        rtnValue = true;
+                        List<byte> fullMessage = new List<byte>();
+                        ServiceClientInfo info =  ClientInfoController.Current.GetClientInfo();
+                        fullMessage.AddRange(ServerListenController.Current.GetServerMessageHeader(Convert.ToInt32(info.Id), info.SecretKey));
+                        fullMessage.AddRange(message);
+                        //Write the total length
+                        fullMessage.InsertRange(0,BitConverter.GetBytes(fullMessage.Count));
+
+                        WriteDebugMessage("Writing Bytes: " + fullMessage.Count);
+                        byte[] sendBytes = fullMessage.ToArray();
+                        stream.Write(sendBytes, 0, sendBytes.Length);
+                        stream.Flush();
+                        byte[] readBytes = new byte[4];
+                        stream.Read(readBytes, 0, 4);
+                        int responseInt = BitConverter.ToInt32(readBytes, 0);
+                        stream.Close();
+                        if (responseInt == 1)
+                        {
+                            rtnValue = true;
+                        }
                     }
                 }
+            }
+            catch (Exception err)
+            {
+                // the server can't be reached: false, so the caller tries again next round
+                this.WriteError(err);
             }
             return rtnValue;
         }

@@ -46,6 +46,7 @@ public class StartupController
             {
                 if (!isThreadRunning)
                 {
+                    stopping = false;
                     startupThread = new System.Threading.Thread(StartupThreadStart);
                     startupThread.Start();
                     isThreadRunning = true;
@@ -56,6 +57,7 @@ public class StartupController
 
     public void Stop()
     {
+        stopping = true;
         ZenleRa.Windows.Service.Controllers.UpdateController.Current.Stop();
         ZenleRa.Windows.Service.Controllers.ArchiveDatabaseController.Current.Stop();
         MobileUnitComunicationController.Current.Stop();
@@ -64,14 +66,14 @@ public class StartupController
 
     /// <summary>
     /// Sleeps 5000 ms, then loads client info before the update check. When the check returns true,
-    /// polling, the listener and unit communication are never started.
+    /// or Stop came first, polling, the listener and unit communication are never started.
     /// </summary>
     private void StartupThreadStart()
     {
         System.Threading.Thread.Sleep(5000);
         ClientInfoController.Current.LoadClientInfo();
 
-        if(!UpdateController.Current.CheckUpdateNow())
+        if(!stopping && !UpdateController.Current.CheckUpdateNow())
         {
             UpdateController.Current.StartUpdateCheck();
             ServerListenController.Current.Start();

@@ -96,7 +96,7 @@ namespace ZenleRa.Windows.Service.Controllers
             try
             {
                 Monitor.Enter(this.threadLock, ref lockTaken);
-                Monitor.Wait(this.threadLock, new TimeSpan(0, 0, 10));
+                Monitor.Wait(this.threadLock, this.stopping ? TimeSpan.Zero : new TimeSpan(0, 0, 10));
             }
             finally
             {
@@ -126,7 +126,7 @@ namespace ZenleRa.Windows.Service.Controllers
                     try
                     {
                         Monitor.Enter(this.threadLock, ref lockTaken);
-                        Monitor.Wait(this.threadLock, new TimeSpan(24, 0, 0));
+                        Monitor.Wait(this.threadLock, this.stopping ? TimeSpan.Zero : new TimeSpan(24, 0, 0));
                     }
                     finally
                     {
@@ -141,10 +141,12 @@ namespace ZenleRa.Windows.Service.Controllers
 
         private void updater_DownloadDoneEvent(object sender, DownloadEventArgs e)
         {
-            var p = new Process();
-            p.StartInfo.CreateNoWindow = false;
-            p.StartInfo.FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "ZenleRa.updater.exe");
-            p.Start();
+            using (var p = new Process())
+            {
+                p.StartInfo.CreateNoWindow = false;
+                p.StartInfo.FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "ZenleRa.updater.exe");
+                p.Start();
+            }
         }
 
         private static UpdateController current;

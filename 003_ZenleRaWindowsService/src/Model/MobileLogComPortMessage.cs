@@ -28,7 +28,7 @@ namespace ZenleRa.Windows.Service.Model
                     var paddedTime = string.Format("{0:000000}", time);
                     var paddedDate = string.Format("{0:000000}", date);
 
-                    this.logDate = DateTime.Parse(string.Format("{0}/{1}/{2} {3}:{4}:{5}", paddedDate.Substring(2, 2), paddedDate.Substring(0, 2), paddedDate.Substring(4, 2), paddedTime.Substring(0, 2), paddedTime.Substring(2, 2), paddedTime.Substring(4, 2)));
+                    this.logDate = DateTime.Parse(string.Format("{0}/{1}/{2} {3}:{4}:{5}", paddedDate.Substring(2, 2), paddedDate.Substring(0, 2), paddedDate.Substring(4, 2), paddedTime.Substring(0, 2), paddedTime.Substring(2, 2), paddedTime.Substring(4, 2)), System.Globalization.CultureInfo.InvariantCulture);
                 }
                 return this.logDate;
             }
