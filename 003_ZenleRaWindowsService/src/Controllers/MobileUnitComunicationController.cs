@@ -755,9 +755,9 @@ namespace ZenleRa.Windows.Service.Controllers
                 this.GetBytes("~~BRL").CopyTo(buffer, 0);
                 lock (this.sendMessageLock)
                 {
-                    this.SetMobileIdCommand(unit.SerialNumber, unit.NetworkId);
+                    bool unitSelected = this.SetMobileIdCommand(unit.SerialNumber, unit.NetworkId);
                     ComPortMessage message = null;
-                    for (int i = 0; i < 3; i++)
+                    for (int i = 0; unitSelected && i < 3; i++)
                     {
                         this.SetUnitMessageSent(unit, "Get Log");
                         message = this.SendMessageWaitForResponse(buffer, 5000);
@@ -784,9 +784,9 @@ namespace ZenleRa.Windows.Service.Controllers
             this.GetBytes("~~BCL").CopyTo(buffer, 0);
             lock (this.sendMessageLock)
             {
-                this.SetMobileIdCommand(unit.SerialNumber, unit.NetworkId);
+                bool unitSelected = this.SetMobileIdCommand(unit.SerialNumber, unit.NetworkId);
                 ComPortMessage message = null;
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; unitSelected && i < 3; i++)
                 {
                     this.SetUnitMessageSent(unit, "Clear Logs");
                     message = this.SendMessageWaitForResponse(buffer, 5000);
@@ -810,9 +810,9 @@ namespace ZenleRa.Windows.Service.Controllers
             this.GetBytes("~~BRS").CopyTo(buffer, 0);
             lock (this.sendMessageLock)
             {
-                this.SetMobileIdCommand(unit.SerialNumber, unit.NetworkId);
+                bool unitSelected = this.SetMobileIdCommand(unit.SerialNumber, unit.NetworkId);
                 ComPortMessage message = null;
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; unitSelected && i < 3; i++)
                 {
                     this.SetUnitMessageSent(unit, "Get Log Settings");
                     // Shorter 3-second wait per try than the other requests.
@@ -850,9 +850,9 @@ namespace ZenleRa.Windows.Service.Controllers
             settings.GetSettings().CopyTo(buffer, 8);
             lock (this.sendMessageLock)
             {
-                this.SetMobileIdCommand(unit.SerialNumber, unit.NetworkId);
+                bool unitSelected = this.SetMobileIdCommand(unit.SerialNumber, unit.NetworkId);
                 ComPortMessage message = null;
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; unitSelected && i < 3; i++)
                 {
                     this.SetUnitMessageSent(unit, "Set Log Settings");
                     // Uses the 10-second default wait per try, so three unanswered tries take
@@ -879,7 +879,8 @@ namespace ZenleRa.Windows.Service.Controllers
         /// <summary>
         /// Switching the modem's destination takes a command-mode round trip, so it is skipped when
         /// the same unit and network are already selected. The ids are sent in hex; for example,
-        /// serial 255 and network 16 give "ATDT FF, HP 10, CN\r".
+        /// serial 255 and network 16 give "ATDT FF, HP 10, CN\r". Returns true when the unit is
+        /// selected, already or now.
         /// </summary>
         private bool SetMobileIdCommand(int mobileId, int networkId)
         {
@@ -1149,7 +1150,7 @@ namespace ZenleRa.Windows.Service.Controllers
 
         /// <summary>
         /// Runs on the serial port's event thread. The 500 ms pause lets the rest of a reply arrive
-        /// so it can be read in one call; at most 4,000 bytes are expected.
+        /// so it can be read in one call; at most 4,000 bytes are read at a time.
         /// </summary>
         private void ReadFromComPort()
         {
