@@ -42,7 +42,7 @@ namespace ZenleRa.Tests
                 socat.UseShellExecute = false;
                 Stubs.Add(Process.Start(socat));
                 WaitFor(() => File.Exists("/dev/ttyUSB0"), 10);
-                MobileUnitComunicationController.Current.Start();
+                MobileUnitCommunicationController.Current.Start();
                 // -3 until the port search has found the modem
                 WaitFor(() => BitConverter.ToInt32(link.Send(1, 0, null).Item2, 0) != -3, 60);
             }

@@ -99,11 +99,11 @@ namespace ZenleRa.Windows.Service.Updater{
             StartService();
             // a package that failed to extract is kept
             if (unzipped) {
-                DeteleUpgradePackage();
+                DeleteUpgradePackage();
             }
         }
 
-        void DeteleUpgradePackage() {
+        void DeleteUpgradePackage() {
             var packageFileName = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), TEMP_FILENAME);
             if (File.Exists(packageFileName)) {
                 try {

@@ -8,7 +8,7 @@ namespace ZenleRa.Windows.Service.Common.Controllers {
   using ZenleRa.Windows.Service.Common.ZenleRaUpdateService;
 
   /// <summary>
-  /// Retreives and caches the unit's id and apikey
+  /// Retrieves and caches the unit's id and apikey
   /// </summary>
   public class ClientInfoController {
     public const string SETTINGS_FILE = "settings.bin";
@@ -69,12 +69,12 @@ namespace ZenleRa.Windows.Service.Common.Controllers {
     /// Loads the client info.
     /// </summary>
     public void LoadClientInfo() {
-      string licenseKey;
+      string settingsText;
       
       using (TextReader reader = new StreamReader(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), SETTINGS_FILE))) {
-        licenseKey = reader.ReadToEnd();
+        settingsText = reader.ReadToEnd();
       }
-      string[] settingsInfo = licenseKey.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+      string[] settingsInfo = settingsText.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
       
       // check to see if the client info is in the settings file
       if (settingsInfo.Length <= 2) {

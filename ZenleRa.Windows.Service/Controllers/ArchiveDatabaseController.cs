@@ -29,7 +29,7 @@ namespace ZenleRa.Windows.Service.Controllers
             current = new ArchiveDatabaseController();
         }
 
-        public void StarArchiveCheck()
+        public void StartArchiveCheck()
         {
             if (!this.isThreadRunning)
             {

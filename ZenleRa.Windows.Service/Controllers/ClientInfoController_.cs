@@ -73,12 +73,12 @@ namespace ZenleRa.Windows.Service.Controllers
         private void SaveClientInfo(ServiceClientInfo clientInfo)
         {
             // Overwrites settings.bin with three lines. Changing this order breaks LoadClientInfo.
-            using (TextWriter reader = new StreamWriter(Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "settings.bin")))
+            using (TextWriter writer = new StreamWriter(Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "settings.bin")))
             {
-                reader.WriteLine(clientInfo.Id);
-                reader.WriteLine(clientInfo.LicenseKey);
-                reader.WriteLine(clientInfo.SecretKey);
-                reader.Close();
+                writer.WriteLine(clientInfo.Id);
+                writer.WriteLine(clientInfo.LicenseKey);
+                writer.WriteLine(clientInfo.SecretKey);
+                writer.Close();
             }
         }
     }

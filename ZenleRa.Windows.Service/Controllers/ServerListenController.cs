@@ -31,12 +31,12 @@ namespace ZenleRa.Windows.Service.Controllers
 
 		protected override void HandleServerMessage(List<byte> responseBytes, int messageId, byte[] payload, int unitSerialNumber)
 		{
-			MobileUnitInfo mobileUnit = MobileUnitComunicationController.Current.GetMobileUnit(unitSerialNumber);
+			MobileUnitInfo mobileUnit = MobileUnitCommunicationController.Current.GetMobileUnit(unitSerialNumber);
 			switch (messageId)
 			{
 				case ApplicationMessageType.PING_ON_DEMAND:
 					{
-						var response = MobileUnitComunicationController.Current.PingOnDemand(mobileUnit);
+						var response = MobileUnitCommunicationController.Current.PingOnDemand(mobileUnit);
 						responseBytes.AddRange(response);
 					}
 
@@ -44,11 +44,11 @@ namespace ZenleRa.Windows.Service.Controllers
 				case ApplicationMessageType.UPDATE_DB:
 					{
 						int payLoadOffset = 0;
-						var dbPathLength = BitConverter.ToInt32(payload, payLoadOffset);
+						var vehiclesInfoLength = BitConverter.ToInt32(payload, payLoadOffset);
 						payLoadOffset += 4;
-						var dbPath = Encoding.UTF8.GetString(payload, payLoadOffset, dbPathLength);
-						payLoadOffset += dbPathLength;
-						var response = BitConverter.GetBytes(MobileUnitComunicationController.Current.UpdateVehicles(dbPath));
+						var vehiclesInfo = Encoding.UTF8.GetString(payload, payLoadOffset, vehiclesInfoLength);
+						payLoadOffset += vehiclesInfoLength;
+						var response = BitConverter.GetBytes(MobileUnitCommunicationController.Current.UpdateVehicles(vehiclesInfo));
 						responseBytes.AddRange(response);
 					}
 					break;
@@ -60,14 +60,14 @@ namespace ZenleRa.Windows.Service.Controllers
 					break;
 				case ApplicationMessageType.GET_LOG_SETTINGS:
 					{
-						var response = MobileUnitComunicationController.Current.GetLogSettings(unitSerialNumber);
+						var response = MobileUnitCommunicationController.Current.GetLogSettings(unitSerialNumber);
 						responseBytes.AddRange(response.Payload);
 					}
 					break;
 				case ApplicationMessageType.SET_LOG_SETTINGS:
 					{
 						var message = new MobileLogSettingsComPortMessage(payload);
-						var response = BitConverter.GetBytes(MobileUnitComunicationController.Current.SetLogSettings(unitSerialNumber, message));
+						var response = BitConverter.GetBytes(MobileUnitCommunicationController.Current.SetLogSettings(unitSerialNumber, message));
 						responseBytes.AddRange(response);
 					}
 					break;
@@ -76,7 +76,7 @@ namespace ZenleRa.Windows.Service.Controllers
 						switch (messageId)
 						{
 							case 9:
-								var unitStats = MobileUnitComunicationController.Current.GetUnitsStatus();
+								var unitStats = MobileUnitCommunicationController.Current.GetUnitsStatus();
 								var response = Encoding.UTF8.GetBytes(unitStats);
 								responseBytes.AddRange(response);
 								break;

@@ -60,7 +60,7 @@ public class StartupController
         stopping = true;
         ZenleRa.Windows.Service.Controllers.UpdateController.Current.Stop();
         ZenleRa.Windows.Service.Controllers.ArchiveDatabaseController.Current.Stop();
-        MobileUnitComunicationController.Current.Stop();
+        MobileUnitCommunicationController.Current.Stop();
         ServerListenController.Current.Stop();
     }
 
@@ -77,8 +77,8 @@ public class StartupController
         {
             UpdateController.Current.StartUpdateCheck();
             ServerListenController.Current.Start();
-            MobileUnitComunicationController.Current.Start();
-            ArchiveDatabaseController.Current.StarArchiveCheck();
+            MobileUnitCommunicationController.Current.Start();
+            ArchiveDatabaseController.Current.StartArchiveCheck();
         }
 
         // Cleared when the run ends, so a later Start() can launch it again.

@@ -49,7 +49,7 @@ namespace ZenleRa.Windows.Service.Model
 	{
 		ushort mobileId;
 		/// <summary>
-		/// Represents the mobile uniqu ID
+		/// Represents the mobile unique ID
 		/// </summary>
 		public ushort MobileId
 		{

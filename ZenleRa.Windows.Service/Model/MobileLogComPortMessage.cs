@@ -11,7 +11,7 @@ namespace ZenleRa.Windows.Service.Model
             this.MessageType = message.MessageType;
             this.MobileId = message.MobileId;
 
-            //# Coppy Payload
+            //# Copy Payload
             this.Payload = new byte[message.Payload.Length];
             message.Payload.CopyTo(this.Payload, 0);
         }

@@ -14,10 +14,10 @@ using System.Globalization;
 
 namespace ZenleRa.Windows.Service.Controllers
 {
-    public class MobileUnitComunicationController
+    public class MobileUnitCommunicationController
     {
         private const string COMMAND_RESPONSE_OK = "OK";
-        public static MobileUnitComunicationController Current { get { return MobileUnitComunicationController.current; } }
+        public static MobileUnitCommunicationController Current { get { return MobileUnitCommunicationController.current; } }
         private const string MOBILE_DOWNLOAD_LOG = "MDL";
         private const string MOBILE_LOG_SETTINGS = "MDS";
         private const string MOBILE_ACKNOWLEDGE_SETTING_LOG_SETTINGS = "MAS";
@@ -26,8 +26,8 @@ namespace ZenleRa.Windows.Service.Controllers
         private const string MOBILE_ACKNOWLEDGE_HELLO = "MAH";
         private const int MAX_IN_RANGE_COUNT = 3;
         private const int MOBILE_SIGNAL_STRENGTH_THRESHOLD = 30;
-        private static MobileUnitComunicationController current = new MobileUnitComunicationController();
-        private MobileUnitComunicationController()
+        private static MobileUnitCommunicationController current = new MobileUnitCommunicationController();
+        private MobileUnitCommunicationController()
         {
             this.uploadThreads = new List<Thread>();
             this.currentlyUploadingSerialNumbers = new List<int>();
@@ -489,9 +489,9 @@ namespace ZenleRa.Windows.Service.Controllers
         /// Sends every stored log file of the unit, in file-name order. A file is deleted only when
         /// the server accepts it; files that fail stay on disk for the next upload.
         /// </summary>
-        private void UploadLogsThreadStart(object paramater)
+        private void UploadLogsThreadStart(object parameter)
         {
-            MobileUnitInfo mobileInfo = (MobileUnitInfo)paramater;
+            MobileUnitInfo mobileInfo = (MobileUnitInfo)parameter;
             string basePath = Path.Combine(new string[] { Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) });
             string logFilePath = Path.Combine(basePath, "unitLogs");
             string unitDirectory = Path.Combine(logFilePath, mobileInfo.SerialNumber.ToString());
