@@ -158,7 +158,7 @@ namespace ZenleRa.Windows.Service.Common.Controllers {
 
       while (!isConnected && !this.shutDownRequest) {
         try {
-          tcp.Connect(ClientInfoController.Current.ServerUrl, 443);
+          tcp.Connect(ClientInfoController.Current.ServerUrl, Constants.PASSIVE_UNIT_DOWN_DATA_LISTENER_PORT);
 
           clientStream = tcp.GetStream();
           clientStream.Write(headerBytes.ToArray(), 0, headerBytes.Count);
@@ -225,15 +225,15 @@ namespace ZenleRa.Windows.Service.Common.Controllers {
         }
 
         switch (messageId) {
-          case 2: // read errors
+          case Constants.SEND_CLIENT_SERVICE_GET_ERROR_LOGS:
             responseBytes.AddRange(System.Text.Encoding.UTF8.GetBytes(this.ReadErrors()));
             break;
 
-          case 3: // delete errors
+          case Constants.SEND_CLIENT_SERVICE_DELETE_ERROR_LOGS:
             responseBytes.AddRange(BitConverter.GetBytes(this.DeleteErrors()));
             break;
 
-          case 6:
+          case Constants.SEND_CLIENT_SERVICE_TOGGLE_DEBUG:
             ClientInfoController.Current.IsDebugMode = !ClientInfoController.Current.IsDebugMode;
             responseBytes.AddRange(BitConverter.GetBytes(true));
             break;
@@ -243,7 +243,7 @@ namespace ZenleRa.Windows.Service.Common.Controllers {
             break;
         }
 
-        responseBytes.InsertRange(0, BitConverter.GetBytes(200));
+        responseBytes.InsertRange(0, BitConverter.GetBytes(Constants.CLIENT_RESPONSE_OK));
         responseBytes.InsertRange(0, BitConverter.GetBytes(responseBytes.Count));
       }
       catch (Exception doh) {

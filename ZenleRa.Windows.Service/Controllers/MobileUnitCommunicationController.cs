@@ -131,7 +131,7 @@ namespace ZenleRa.Windows.Service.Controllers
         /// </summary>
         internal int SetLogSettings(int serialNumber, MobileLogSettingsComPortMessage settings)
         {
-            int returnValue = 202;
+            int returnValue = Constants.CLIENT_RESPONSE_FAILED;
             try
             {
                 MobileUnitInfo unit = this.GetMobileUnit(serialNumber);
@@ -461,7 +461,7 @@ namespace ZenleRa.Windows.Service.Controllers
                 if (cpMessage is MobileLogSettingsComPortMessage)
                 {
                     int response = this.SendSetLogSettings(mobileInfo, (MobileLogSettingsComPortMessage)cpMessage, false);
-                    if (response == 200)
+                    if (response == Constants.CLIENT_RESPONSE_OK)
                     {
                          this.SendServerVehicleSettingsConfirm(mobileInfo.SerialNumber);
                     }
@@ -639,7 +639,7 @@ namespace ZenleRa.Windows.Service.Controllers
             List<byte> rtnBytes = new List<byte>();
             if (this.currentComPort == String.Empty)
             {
-                rtnBytes.AddRange(BitConverter.GetBytes(-3));
+                rtnBytes.AddRange(BitConverter.GetBytes(Constants.PING_ERROR_CODE_BASE_STATION_NOT_RESPONDING));
             }
             else
             {
@@ -660,22 +660,22 @@ namespace ZenleRa.Windows.Service.Controllers
                             }
                             else
                             {
-                                rtnBytes.AddRange(BitConverter.GetBytes(-4));
+                                rtnBytes.AddRange(BitConverter.GetBytes(Constants.PING_ERROR_CODE_UNIT_NOT_RESPONDING));
                             }
                         }
                         else
                         {
-                            rtnBytes.AddRange(BitConverter.GetBytes(-6));
+                            rtnBytes.AddRange(BitConverter.GetBytes(Constants.PING_ERROR_CODE_CAN_NOT_LOCK));
                         }
                     }
                     catch
                     {
-                        rtnBytes.AddRange(BitConverter.GetBytes(-4));
+                        rtnBytes.AddRange(BitConverter.GetBytes(Constants.PING_ERROR_CODE_UNIT_NOT_RESPONDING));
                     }
                 }
                 else
                 {
-                    rtnBytes.AddRange(BitConverter.GetBytes(-5));
+                    rtnBytes.AddRange(BitConverter.GetBytes(Constants.PING_ERROR_CODE_NO_SUCH_UNIT));
                 }
             }
             return rtnBytes.ToArray();
@@ -837,7 +837,7 @@ namespace ZenleRa.Windows.Service.Controllers
         }
         private int SendSetLogSettings(MobileUnitInfo unit, MobileLogSettingsComPortMessage settings, bool queueMessage)
         {
-            int rtnValue = 202;
+            int rtnValue = Constants.CLIENT_RESPONSE_FAILED;
             // Frame layout: 8 header bytes plus a 42-byte payload gives 50 bytes. Only the low
             // byte of 42 goes into byte 7, which is the payload length byte that ReadFromComPort
             // also reads; bytes 5 and 6 stay zero.
@@ -861,7 +861,7 @@ namespace ZenleRa.Windows.Service.Controllers
                     if (message != null && message is MobileComPortMessage && message.MessageName == MOBILE_ACKNOWLEDGE_SETTING_LOG_SETTINGS)
                     {
                         unit.LastResponseDate = DateTime.Now;
-                        rtnValue = 200;
+                        rtnValue = Constants.CLIENT_RESPONSE_OK;
                         // Clearing the flag on acknowledgement prevents the queueing below.
                         queueMessage = false;
                         break;
@@ -870,7 +870,7 @@ namespace ZenleRa.Windows.Service.Controllers
                 if (queueMessage)
                 {
                     MessageQueueController.Current.QueueMobileMessage(unit.SerialNumber, settings);
-                    rtnValue = 201;
+                    rtnValue = Constants.CLIENT_RESPONSE_QUEUED;
                 }
             }
             return rtnValue;
@@ -1234,7 +1234,7 @@ namespace ZenleRa.Windows.Service.Controllers
                 shortStatus = 1;
             List<byte> message = new List<byte>();
             //Master Message Type 1
-            message.AddRange(BitConverter.GetBytes(1));
+            message.AddRange(BitConverter.GetBytes(Constants.MESSAGE_TYPE_VEHICLE_STATUS_CHANGED));
             //Mobile Unit Id
             message.AddRange(BitConverter.GetBytes(vehicleMobileId));
             //Status
@@ -1251,7 +1251,7 @@ namespace ZenleRa.Windows.Service.Controllers
         {
             List<byte> message = new List<byte>();
             //Master Message Type 3
-            message.AddRange(BitConverter.GetBytes(3));
+            message.AddRange(BitConverter.GetBytes(Constants.MESSAGE_TYPE_VEHICLE_SIGNAL_STRENGTH));
             //Mobile Unit Id
             message.AddRange(BitConverter.GetBytes(vehicleMobileId));
             //Signal Strength
@@ -1268,7 +1268,7 @@ namespace ZenleRa.Windows.Service.Controllers
         {
             List<byte> message = new List<byte>();
             //Master Message Type 2
-            message.AddRange(BitConverter.GetBytes(2));
+            message.AddRange(BitConverter.GetBytes(Constants.MESSAGE_TYPE_VEHICLE_LOGS));
             //Mobile Unit Id
             message.AddRange(BitConverter.GetBytes(vehicleMobileId));
             //Log Bytes
@@ -1284,7 +1284,7 @@ namespace ZenleRa.Windows.Service.Controllers
         {
             List<byte> message = new List<byte>();
             //Master Message Type 5
-            message.AddRange(BitConverter.GetBytes(5));
+            message.AddRange(BitConverter.GetBytes(Constants.MESSAGE_TYPE_VEHICLE_SETTINGS_CHANGE_CONFIRM));
             //Mobile Unit Id
             message.AddRange(BitConverter.GetBytes(vehicleMobileId));
             WriteDebugMessage("Send Server Settings Change Confirm: " + vehicleMobileId);
@@ -1303,8 +1303,8 @@ namespace ZenleRa.Windows.Service.Controllers
             {
                 using (var client = new TcpClient())
                 {
-                    client.Connect(ClientInfoController.Current.ServerUrl, 22);
-                    WriteDebugMessage("Connected to: " + ClientInfoController.Current.ServerUrl + 22);
+                    client.Connect(ClientInfoController.Current.ServerUrl, Constants.PASSIVE_UNIT_UP_DATA_LISTENER_PORT_22);
+                    WriteDebugMessage("Connected to: " + ClientInfoController.Current.ServerUrl + Constants.PASSIVE_UNIT_UP_DATA_LISTENER_PORT_22);
                     using (var stream = client.GetStream())
                     {
                         List<byte> fullMessage = new List<byte>();

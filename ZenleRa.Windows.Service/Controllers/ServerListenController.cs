@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using ZenleRa.Data.Model.Public;
 using ZenleRa.Windows.Service.Common.Controllers;
 using ZenleRa.Windows.Service.Common.Services;
 using ZenleRa.Windows.Service.Model;
@@ -75,7 +76,7 @@ namespace ZenleRa.Windows.Service.Controllers
 					{
 						switch (messageId)
 						{
-							case 9:
+							case Constants.SEND_CLIENT_SERVICE_GET_UNIT_STATUS:
 								var unitStats = MobileUnitCommunicationController.Current.GetUnitsStatus();
 								var response = Encoding.UTF8.GetBytes(unitStats);
 								responseBytes.AddRange(response);
