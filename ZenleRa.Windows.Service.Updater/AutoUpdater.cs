@@ -64,8 +64,7 @@ namespace ZenleRa.Windows.Service.Updater{
         private void DownloadThreadStart() {
             var isDone = false;
             try {
-                var result = client.DownloadCurrentVersion();
-                isDone = WriteByteArrayToFile(result, Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), TEMP_FILENAME));
+                isDone = WriteByteArrayToFile(client.DownloadCurrentVersion(), Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), TEMP_FILENAME));
             } catch (Exception ex) {
                 Console.WriteLine(ex.Message);
             } finally {

@@ -188,8 +188,7 @@ namespace ZenleRa.Windows.Service.Common.Controllers {
       messageBody.AddRange(BitConverter.GetBytes(clientId));
 
       messageBody.AddRange(BitConverter.GetBytes((Int16)secretKey.Length));
-      byte[] skbytes = System.Text.Encoding.UTF8.GetBytes(secretKey);
-      messageBody.AddRange(skbytes);
+      messageBody.AddRange(System.Text.Encoding.UTF8.GetBytes(secretKey));
 
       return messageBody;
     }

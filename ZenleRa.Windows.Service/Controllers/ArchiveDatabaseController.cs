@@ -65,8 +65,7 @@ namespace ZenleRa.Windows.Service.Controllers
             bool looping = true;
             var clientInfo = ClientInfoController.Current.GetClientInfo();
 
-            DateTime archiveTime;
-            archiveTime = DateTime.Now.AddHours(24 - (DateTime.Now.Hour - 1)).AddMinutes(-DateTime.Now.Minute).AddMinutes(Convert.ToInt32(clientInfo.Id) * 10);
+            DateTime archiveTime = DateTime.Now.AddHours(24 - (DateTime.Now.Hour - 1)).AddMinutes(-DateTime.Now.Minute).AddMinutes(Convert.ToInt32(clientInfo.Id) * 10);
 
             bool lockTaken = false;
             try

@@ -205,8 +205,7 @@ namespace ZenleRa.Windows.Service.Controllers
         {
             // SingleOrDefault returns null for an unknown serial number and throws if the list
             // holds the same serial number twice.
-            MobileUnitInfo unit = this.GetMobileUnitsInfo().Where(u => u.SerialNumber == serialNumber).SingleOrDefault();
-            return unit;
+            return this.GetMobileUnitsInfo().Where(u => u.SerialNumber == serialNumber).SingleOrDefault();
         }
 
         /// <summary>
@@ -492,7 +491,7 @@ namespace ZenleRa.Windows.Service.Controllers
         private void UploadLogsThreadStart(object parameter)
         {
             MobileUnitInfo mobileInfo = (MobileUnitInfo)parameter;
-            string basePath = Path.Combine(new string[] { Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) });
+            string basePath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             string logFilePath = Path.Combine(basePath, "unitLogs");
             string unitDirectory = Path.Combine(logFilePath, mobileInfo.SerialNumber.ToString());
             string[] files = Directory.GetFiles(unitDirectory);
@@ -500,7 +499,7 @@ namespace ZenleRa.Windows.Service.Controllers
             {
                 byte[] logData = null;
                 int length = 0;
-                List<string> orderedFiles = files.OrderBy(f => f).ToList<string>();
+                List<string> orderedFiles = files.OrderBy(f => f).ToList();
                 foreach (string file in orderedFiles)
                 {
                     length = 0;
@@ -546,7 +545,7 @@ namespace ZenleRa.Windows.Service.Controllers
         private bool SaveLogsToDisk(MobileUnitInfo unit)
         {
             bool rtnValue = true;
-            string basePath = Path.Combine(new string[] { Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) });
+            string basePath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             string logFilePath = Path.Combine(basePath, "unitLogs");
             string unitDirectory = Path.Combine(logFilePath, unit.SerialNumber.ToString());
             if (!Directory.Exists(unitDirectory))
@@ -712,9 +711,7 @@ namespace ZenleRa.Windows.Service.Controllers
         /// </summary>
         private void GetAllLogs(MobileUnitInfo unit)
         {
-            MobileComPortMessage response = null;
-
-            response = this.SendGetLog(unit);
+            MobileComPortMessage response = this.SendGetLog(unit);
             List<MobileLogComPortMessage> logMessages = new List<MobileLogComPortMessage>();
             bool firstLoop = true;
             while (!this.shutDownRequest && response != null && response.MessageName == MOBILE_DOWNLOAD_LOG)
@@ -920,12 +917,10 @@ namespace ZenleRa.Windows.Service.Controllers
         {
             byte[] buffer = new byte[8];
             this.GetBytes("~~BHO").CopyTo(buffer, 0);
-            ComPortMessage message = null;
-            message = this.SendMessageWaitForResponse(buffer, 5000);
+            ComPortMessage message = this.SendMessageWaitForResponse(buffer, 5000);
             if (message != null && message is MobileComPortMessage)
             {
-                MobileComPortMessage mobileMessage = (MobileComPortMessage)message;
-                return mobileMessage;
+                return (MobileComPortMessage)message;
             }
             return null;
         }
@@ -1178,7 +1173,7 @@ namespace ZenleRa.Windows.Service.Controllers
                         mobileIdBytes[1] = bytes[6];
                         ((MobileComPortMessage)this.currentMessage).MobileId = BitConverter.ToUInt16(mobileIdBytes, 0);
                         mobileIdBytes[0] = bytes[7];
-                        mobileIdBytes[1] = (byte)0;
+                        mobileIdBytes[1] = 0;
                         Int16 payLoadSize = BitConverter.ToInt16(mobileIdBytes, 0);
                         this.currentMessage.Payload = new byte[payLoadSize];
                         Array.Copy(bytes, 8, this.currentMessage.Payload, 0, payLoadSize);
@@ -1219,8 +1214,7 @@ namespace ZenleRa.Windows.Service.Controllers
         private byte[] GetBytes(string text)
         {
             UTF8Encoding encoding = new UTF8Encoding();
-            byte[] buffer = encoding.GetBytes(text);
-            return buffer;
+            return encoding.GetBytes(text);
         }
 
         /// <summary>

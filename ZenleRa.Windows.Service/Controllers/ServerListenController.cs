@@ -37,8 +37,7 @@ namespace ZenleRa.Windows.Service.Controllers
 			{
 				case ApplicationMessageType.PING_ON_DEMAND:
 					{
-						var response = MobileUnitCommunicationController.Current.PingOnDemand(mobileUnit);
-						responseBytes.AddRange(response);
+						responseBytes.AddRange(MobileUnitCommunicationController.Current.PingOnDemand(mobileUnit));
 					}
 
 					break;
@@ -49,14 +48,12 @@ namespace ZenleRa.Windows.Service.Controllers
 						payLoadOffset += 4;
 						var vehiclesInfo = Encoding.UTF8.GetString(payload, payLoadOffset, vehiclesInfoLength);
 						payLoadOffset += vehiclesInfoLength;
-						var response = BitConverter.GetBytes(MobileUnitCommunicationController.Current.UpdateVehicles(vehiclesInfo));
-						responseBytes.AddRange(response);
+						responseBytes.AddRange(BitConverter.GetBytes(MobileUnitCommunicationController.Current.UpdateVehicles(vehiclesInfo)));
 					}
 					break;
 				case ApplicationMessageType.UPDATE_AUTO:
 					{
-						var response = BitConverter.GetBytes(UpdateController.Current.CheckUpdateNow());
-						responseBytes.AddRange(response);
+						responseBytes.AddRange(BitConverter.GetBytes(UpdateController.Current.CheckUpdateNow()));
 					}
 					break;
 				case ApplicationMessageType.GET_LOG_SETTINGS:
@@ -68,8 +65,7 @@ namespace ZenleRa.Windows.Service.Controllers
 				case ApplicationMessageType.SET_LOG_SETTINGS:
 					{
 						var message = new MobileLogSettingsComPortMessage(payload);
-						var response = BitConverter.GetBytes(MobileUnitCommunicationController.Current.SetLogSettings(unitSerialNumber, message));
-						responseBytes.AddRange(response);
+						responseBytes.AddRange(BitConverter.GetBytes(MobileUnitCommunicationController.Current.SetLogSettings(unitSerialNumber, message)));
 					}
 					break;
 				default:
@@ -77,9 +73,7 @@ namespace ZenleRa.Windows.Service.Controllers
 						switch (messageId)
 						{
 							case Constants.SEND_CLIENT_SERVICE_GET_UNIT_STATUS:
-								var unitStats = MobileUnitCommunicationController.Current.GetUnitsStatus();
-								var response = Encoding.UTF8.GetBytes(unitStats);
-								responseBytes.AddRange(response);
+								responseBytes.AddRange(Encoding.UTF8.GetBytes(MobileUnitCommunicationController.Current.GetUnitsStatus()));
 								break;
 							default:
 								break;
